@@ -24,8 +24,8 @@ namespace CytaRix.Devices
         public string DeviceCommand { get; private set; }
 
         /// <summary>
-        /// False after a user edit that changed the device text; true after a device read or after
-        /// a user value that formats to the current device text.
+        /// False after a user edit that changed the device text; true after a device read. A user
+        /// value that formats to the current device text leaves it as it was.
         /// </summary>
         public bool DeviceInSync { get; set; }
 
@@ -44,11 +44,7 @@ namespace CytaRix.Devices
 
                 // Formatted texts are compared rather than decimals, so an entry that formats to
                 // the current device text counts as no change and raises no events.
-                if (_DeviceValue == FormattedString)
-                { 
-                    DeviceInSync = true; 
-                }
-                else
+                if (_DeviceValue != FormattedString)
                 {
                     _DeviceValue = FormattedString;
                     DeviceCommand = SetCmd + DeviceValue;
@@ -88,7 +84,7 @@ namespace CytaRix.Devices
 
                 DeviceInSync = true;
                 if (FlattenDecimal == FlattenDecimalToInt.FormatAsInt)
-                { _DeviceValue = Internal.ToString().Replace(".", "").PadLeft(Length - 1, '0'); }
+                { _DeviceValue = Internal.ToString(FormatTemplate).Replace(".", ""); }
                 else
                 { _DeviceValue = Internal.ToString().PadLeft(Length, '0'); }
                 DeviceCommand = SetCmd + _DeviceValue;

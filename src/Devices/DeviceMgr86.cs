@@ -457,7 +457,8 @@ namespace CytaRix.Devices
                     DevicePort.Open();
                     DeviceBaud = 0;
                 }
-                // The handler is subscribed here and is never removed anywhere in this class.
+                // Subscribed once, however often the port is changed.
+                DeviceNewDataEvent -= OnDeviceNewData;
                 DeviceNewDataEvent += OnDeviceNewData;
                 deviceRxPump = Task.Run(() => RxPumpAsync());
             }
@@ -945,7 +946,7 @@ namespace CytaRix.Devices
                         {
                             PortMode = PortMode.Running;
 
-                            await Helpers.FlightRecorder.AddMilestone($"StartRunMode(), mode is {PortMode}  Elapsed={DiagTimer.GetElapsed().TotalMilliseconds}MS");
+                            await Helpers.FlightRecorder.AddMilestone($"StartRunMode(), mode is {PortMode}  Elapsed={Helpers.DiagTimer.GetElapsed().TotalMilliseconds}MS");
 
                             // After success the watchdog allows two output intervals before
                             // calling the device lost.
@@ -957,7 +958,7 @@ namespace CytaRix.Devices
                     {
                         PortMode = PortMode.RMYT;
 
-                        await Helpers.FlightRecorder.AddMilestone($"StartRunMode(), mode is {PortMode}  Elapsed={DiagTimer.GetElapsed().TotalMilliseconds}MS");
+                        await Helpers.FlightRecorder.AddMilestone($"StartRunMode(), mode is {PortMode}  Elapsed={Helpers.DiagTimer.GetElapsed().TotalMilliseconds}MS");
                         ResetIdleTimer(Y86000.OutputInterval.UserValue * 2);
                         return true;
                     }

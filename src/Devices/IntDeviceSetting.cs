@@ -31,15 +31,13 @@ namespace CytaRix.Devices
                 _UserValue = Math.Min(value, MaxValue);
                 _UserValue = Math.Max(_UserValue, MinValue);
 
-                string FormattedString = _UserValue.ToString();
+                string FormattedString = _UserValue.ToString().PadLeft(Length, '0');
 
-                // Checked against the stored device text; on a match no events fire and only
-                // DeviceInSync is set.
-                if(_DeviceValue == FormattedString)
-                { DeviceInSync = true; ; }
-                else
+                // Checked against the stored device text; on a match nothing changes, DeviceInSync
+                // included, and no events fire.
+                if(_DeviceValue != FormattedString)
                 {
-                    _DeviceValue = FormattedString.PadLeft(Length, '0');
+                    _DeviceValue = FormattedString;
                     DeviceCommand = SetCmd + _DeviceValue;
                     DeviceInSync = false;
 

@@ -39,12 +39,9 @@ namespace CytaRix.Devices
             get { return _UserValue; }
             set
             {
-                if (_UserValue == value)
-                {
-                    //// Setting was persisted back to an existing list item, such as after a list change invalidates the old selected value
-                    DeviceInSync = true;
-                }
-                else
+                // The same label again changes nothing, DeviceInSync included: a selection reports
+                // both its label and its device text, so dependent settings are assigned twice.
+                if (_UserValue != value)
                 {
                     _UserValue = value;
                     // A non-empty label must match exactly one option, since the lookup uses
@@ -79,7 +76,7 @@ namespace CytaRix.Devices
         public event PropertyChangedEventHandler? PropertyChanged;
         public event SettingValueChangeEventHandler? SettingValueChange;
 
-        public ListDeviceSetting(string name, SettingValueChangeEventHandler onChange, string setCmd, int setDigits)
+        public ListDeviceSetting(string name, SettingValueChangeEventHandler onChange, string setCmd = "", int setDigits = 0)
         {
             Name = name;
             SettingValueChange += onChange;

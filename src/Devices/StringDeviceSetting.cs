@@ -35,11 +35,9 @@ namespace CytaRix.Devices
             get { return _UserValue; }
             set
             {
-                // Compared against the device text, not the previous user text, so entering the
-                // value the device already holds only marks the setting in sync.
-                if (_DeviceValue == value)
-                { DeviceInSync = true; }
-                else
+                // Compared against the device text, not the previous user text; text equal to it
+                // changes nothing, DeviceInSync included.
+                if (_DeviceValue != value)
                 {
                     _UserValue = value;
                     _DeviceValue = value;

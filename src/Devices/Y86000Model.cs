@@ -144,7 +144,7 @@ namespace CytaRix.Devices
             WindSpeedScale = new IntDeviceSetting("WindSpeedScale", OnSettingChange, "SET07", 5, 0, 99999);
             ModelDict.Add("WindSpeedScale", WindSpeedScale);
 
-            WindDirectionOffset = new DecimalDeviceSetting("WindDirectionOffset", "SET08", 6, 1, FlattenDecimalToInt.Yes, -360, 360, OnSettingChange);
+            WindDirectionOffset = new DecimalDeviceSetting("WindDirectionOffset", "SET08", 6, 1, FlattenDecimalToInt.FormatAsInt, -360, 360, OnSettingChange);
             ModelDict.Add("WindDirectionOffset", WindDirectionOffset);
 
             // RS232Output, RS485Output and AnalogOutput are built without a set command; they let

@@ -46,7 +46,7 @@ namespace CytaRix.Apps.Y86Setup
         public static IEnumerable<string> GetDescriptions(this System.Enum enumType)
         {
             Type type = enumType.GetType();
-            return Enum.GetValues(enumType.GetType()).Cast<string>();
+            return Enum.GetNames(enumType.GetType());
         }
         // must call: 
         //      typeof(DeviceOp).EnumDescriptions();
@@ -62,7 +62,7 @@ namespace CytaRix.Apps.Y86Setup
 
             string[] names = Enum.GetNames(t);
             var values = Enum.GetValues(t);
-            return Enum.GetValues(t).Cast<string>();
+            return names;
         }
 
     }

@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using CytaRix.Apps.Y86Setup.Views;
+using CytaRix.Apps.Y86Setup.Helpers;
 using System;
 
 namespace CytaRix.Apps.Y86Setup

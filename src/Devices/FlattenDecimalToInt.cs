@@ -6,7 +6,6 @@ namespace CytaRix.Devices
 {
     public enum FlattenDecimalToInt
     {
-        None,
         FormatAsInt
     }
 }

@@ -31,8 +31,6 @@ namespace CytaRix.Apps.Y86Setup
 
         #region Properties
 
-        FirmwareWindow FirmwareWindow { get; set; }
-
         #region VM Properties
 
         public string StatusText
@@ -108,8 +106,7 @@ namespace CytaRix.Apps.Y86Setup
             UploadProgress = 0;
             StatusText = "Switch the 86000 off and on to start the firmware update.";
 
-            FirmwareWindow = new FirmwareWindow();
-            FirmwareWindow.Show();
+            new FirmwareWindow().Show();
         }
 
         /// <summary>

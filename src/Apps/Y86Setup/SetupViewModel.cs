@@ -61,7 +61,8 @@ namespace CytaRix.Apps.Y86Setup
             get => ((App)Application.Current).AppSettings.DevicePortName;
             set
             {
-                if (string.IsNullOrEmpty(value) || value == DevicePortName)
+                // The list clears its selection to null while the saved name is not among its ports.
+                if (value == null)
                     return;
 
                 ((App)Application.Current).AppSettings.DevicePortName = value;

@@ -177,10 +177,10 @@ namespace CytaRix.Devices
         /// </summary>
         private Task deviceRxPump;
         /// <summary>
-        /// Cancelled only when Start fails to open the port. A CancellationTokenSource cannot be
-        /// reset, and RxPumpAsync checks it after every read.
+        /// Belongs to the read loop started last. Start cancels it before it closes that loop's
+        /// port, and gives each new loop a new one, which RxPumpAsync checks after every read.
         /// </summary>
-        private readonly CancellationTokenSource RxPumpCancellation = new CancellationTokenSource();
+        private CancellationTokenSource RxPumpCancellation = new CancellationTokenSource();
         /// <summary>
         /// Indicates the current state of the device as defined in PortMode.cs
         /// </summary>
@@ -441,12 +441,16 @@ namespace CytaRix.Devices
             if (portName == "--")
                 return;
 
-            // Reopening the same open port does nothing. Switching to a different name closes the
-            // old port first, because PortName cannot change while the port is open.
+            // Reopening the same open port does nothing. Switching to a different name stops the
+            // old port's read loop and closes the port, because PortName cannot change while the
+            // port is open.
             if (DevicePort.PortName == portName && DevicePort.IsOpen)
                 return;
             else if (DevicePort.PortName != portName && DevicePort.IsOpen)
+            {
+                RxPumpCancellation.Cancel();
                 DevicePort.Close();
+            }
 
             DevicePort.PortName = portName;
 
@@ -460,12 +464,14 @@ namespace CytaRix.Devices
                 // Subscribed once, however often the port is changed.
                 DeviceNewDataEvent -= OnDeviceNewData;
                 DeviceNewDataEvent += OnDeviceNewData;
-                deviceRxPump = Task.Run(() => RxPumpAsync());
+                RxPumpCancellation = new CancellationTokenSource();
+                CancellationToken cancel = RxPumpCancellation.Token;
+                deviceRxPump = Task.Run(() => RxPumpAsync(cancel));
             }
             catch (Exception ex)
             {
-                // If Open throws, the name goes back to the placeholder and cancellation is
-                // requested, so any running pump stops after its next read.
+                // If Open throws, the name goes back to the placeholder and the last loop's
+                // cancellation is requested; the next port that opens gets a loop of its own.
                 DevicePort.PortName = "--";
                 RxPumpCancellation.Cancel();
             }
@@ -1147,9 +1153,10 @@ namespace CytaRix.Devices
             return false;
         }
 
-        private async Task RxPumpAsync()
+        private async Task RxPumpAsync(CancellationToken cancel)
         {
-            // Reads in chunks of up to 4096 bytes until the port closes or cancellation is seen.
+            // Reads in chunks of up to 4096 bytes until the port closes or this loop's
+            // cancellation is seen.
             byte[] lclBuffer = new byte[4096];
 
             while (DevicePort.IsOpen)
@@ -1159,14 +1166,14 @@ namespace CytaRix.Devices
                 try
                 {
                     recvCnt = await DevicePort.BaseStream.ReadAsync(
-                        lclBuffer, default(CancellationToken));
+                        lclBuffer, cancel);
                 }
                 catch (Exception ex)
                 {
                     // Read errors are ignored unless cancellation was requested, so a transient
                     // fault just leads to the next read.
-                    if (RxPumpCancellation.IsCancellationRequested)
-                        break; // closing app
+                    if (cancel.IsCancellationRequested)
+                        break; // port closed or switched
                 }
 
                 if (recvCnt > 0)
@@ -1198,7 +1205,7 @@ namespace CytaRix.Devices
                     DeviceNewDataEvent?.Invoke();
                 }
 
-                if (RxPumpCancellation.IsCancellationRequested)
+                if (cancel.IsCancellationRequested)
                     break;
             }
         }

@@ -54,7 +54,8 @@ namespace CytaRix.Apps.Y86Setup
         #region VM Properties
 
         /// <summary>
-        /// The chosen port is stored in the app's settings, saved and opened.
+        /// The chosen port is stored in the app's settings and saved; the link to the old device is
+        /// dropped, as the constructor does, before the port is opened.
         /// </summary>
         public string DevicePortName
         {
@@ -68,6 +69,7 @@ namespace CytaRix.Apps.Y86Setup
                 ((App)Application.Current).AppSettings.DevicePortName = value;
                 RaisePropertyChanged(nameof(DevicePortName));
                 _ = ((App)Application.Current).WriteAppSettingsAsync();
+                DvcMgr.SetDevicePort(value);
                 DvcMgr.Start(value);
             }
         }

@@ -7,6 +7,7 @@
  */
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 
 namespace CytaRix.Devices
@@ -38,7 +39,7 @@ namespace CytaRix.Devices
                 value = Math.Min(value, MaxValue);
                 value = Math.Max(value, MinValue);
 
-                string FormattedString = value.ToString(FormatTemplate);
+                string FormattedString = value.ToString(FormatTemplate, CultureInfo.InvariantCulture);
                 if (FlattenDecimal == FlattenDecimalToInt.FormatAsInt)
                 { FormattedString = FormattedString.Replace(".", ""); }
 
@@ -48,10 +49,10 @@ namespace CytaRix.Devices
                 {
                     _DeviceValue = FormattedString;
                     DeviceCommand = SetCmd + DeviceValue;
-                    // Rebuilds the user value from the flattened text so that it carries the
-                    // device precision. With Length 6 and Precision 2, 12.34 formats as "012.34",
-                    // flattens to "01234", and 1234 / 100 gives 12.34.
-                    _UserValue = (int.Parse(DeviceValue) / (decimal)Math.Pow(10, Precision));
+                    // Rebuilds the user value from the text without its point so that it carries
+                    // the device precision. With Length 6 and Precision 2, 12.34 formats as
+                    // "012.34", gives "01234", and 1234 / 100 gives 12.34.
+                    _UserValue = (int.Parse(DeviceValue.Replace(".", "")) / (decimal)Math.Pow(10, Precision));
 
                     DeviceInSync = false;
 
@@ -72,7 +73,7 @@ namespace CytaRix.Devices
                 { ValString = value.Insert(Length - (Precision + 1), "."); }
 
                 decimal Internal = 0.0m;
-                if (decimal.TryParse(ValString, out Internal))
+                if (decimal.TryParse(ValString, NumberStyles.Number, CultureInfo.InvariantCulture, out Internal))
                 {
                     Internal = Math.Min(Internal, MaxValue);
                     Internal = Math.Max(Internal, MinValue);
@@ -84,9 +85,9 @@ namespace CytaRix.Devices
 
                 DeviceInSync = true;
                 if (FlattenDecimal == FlattenDecimalToInt.FormatAsInt)
-                { _DeviceValue = Internal.ToString(FormatTemplate).Replace(".", ""); }
+                { _DeviceValue = Internal.ToString(FormatTemplate, CultureInfo.InvariantCulture).Replace(".", ""); }
                 else
-                { _DeviceValue = Internal.ToString().PadLeft(Length, '0'); }
+                { _DeviceValue = Internal.ToString(FormatTemplate, CultureInfo.InvariantCulture); }
                 DeviceCommand = SetCmd + _DeviceValue;
 
                 // A device read never raises SettingValueChange, so the onChange handler does not
@@ -122,11 +123,7 @@ namespace CytaRix.Devices
             FlattenDecimal = flatten;
             MinValue = min;
             MaxValue = max;
-            // Stores the start value as integer text without going through the setters, so no
-            // events fire and UserValue stays zero until it is first set.
-            _DeviceValue = (startVal.HasValue ? (int)startVal.Value : min).ToString();
             DeviceBound = !string.IsNullOrEmpty(setCmd);
-            DeviceInSync = false;
 
             // Length counts the decimal point, so the integer part gets Length - Precision - 1
             // digits. Length 6 and Precision 2 give "000.00;-00.00", where the negative section
@@ -135,6 +132,12 @@ namespace CytaRix.Devices
             string NegFormatStr = "-" + (IntFormatStr.Substring(1, IntFormatStr.Length - 1));
             string DecFormatStr = new string('0', Precision);
             FormatTemplate = IntFormatStr + "." + DecFormatStr + ";" + NegFormatStr + "." + DecFormatStr;
+
+            // Stores the start value in the device's form through the DeviceValue setter, so the
+            // user value, the device text and DeviceCommand agree; SettingValueChange does not fire.
+            string StartString = (startVal ?? min).ToString(FormatTemplate, CultureInfo.InvariantCulture);
+            DeviceValue = FlattenDecimal == FlattenDecimalToInt.FormatAsInt ? StartString.Replace(".", "") : StartString;
+            DeviceInSync = false;
         }
     }
 }

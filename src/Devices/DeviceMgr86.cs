@@ -302,8 +302,8 @@ namespace CytaRix.Devices
                     case PortMode.AutobaudRun:
                         baudIndx = 0;
                         DevicePort.BaudRate = baudRates[baudIndx];
-                        ResetIdleTimer(baudIndx);
-                        sbRecvBffr.Clear();
+                        ResetIdleTimer(DefaultRecvTimeoutMs);
+                        lock (sbRecvBffr) sbRecvBffr.Clear();
                         break;
 
                     // AutoBaudDeviceInCmdMode overwrites this rate straight away with each
@@ -392,7 +392,7 @@ namespace CytaRix.Devices
             get => _PublishRecvData;
             set
             {
-                sbRecvBffr.Clear();
+                lock (sbRecvBffr) sbRecvBffr.Clear();
                 _PublishRecvData = value;
             }
         }
@@ -486,7 +486,7 @@ namespace CytaRix.Devices
         public async Task<bool> ExitRunAsync()
         {
             ResetIdleTimer(DefaultRecvTimeoutMs);
-            sbRecvBffr.Clear();
+            lock (sbRecvBffr) sbRecvBffr.Clear();
 
             for (int i = 1; i < 10; i++)
             {
@@ -497,13 +497,13 @@ namespace CytaRix.Devices
 
                     // Both variants are checked because the device may be in the user ('>') or
                     // factory ('#') profile.
-                    if (sbRecvBffr.ToString().Contains("CMD ERR\r>") || sbRecvBffr.ToString().Contains("CMD ERR\r#"))
+                    if (RecvBffrText().Contains("CMD ERR\r>") || RecvBffrText().Contains("CMD ERR\r#"))
                     {
                         SendDevice(dRunEol);
 
                         await Task.Delay(200);
 
-                        sbRecvBffr.Clear();
+                        lock (sbRecvBffr) sbRecvBffr.Clear();
                         PortMode = PortMode.Command;
                         return true;
                     }
@@ -538,7 +538,7 @@ namespace CytaRix.Devices
                     {
                         ActionPending = CmdRdyProbe;
 
-                        sbRecvBffr.Clear();
+                        lock (sbRecvBffr) sbRecvBffr.Clear();
                         // A bare CR asks the device to print its prompt again. TestForPrompt
                         // accepts only a prompt that is the last character in the buffer.
                         DevicePort.Write(dRunEol);
@@ -623,14 +623,14 @@ namespace CytaRix.Devices
 
             // this block is here in case 86SetupNG sends something to the device
             // that is not currently part of the 86000 command set.  set a default
-            // timeout at something reasonable and retry on timeout.
+            // timeout at something reasonable and retry once on timeout.
             // in the retry, dump the receive buffer and start listening again.
-            while (true)
+            for (int tries = 0; tries < 2; tries++)
             {
                 // An empty toSend sends nothing and only waits for a prompt.
                 if (toSend.Length > 0)
                 {
-                    sbRecvBffr.Clear();
+                    lock (sbRecvBffr) sbRecvBffr.Clear();
 
                     // With pacing, bytes go out one at a time with a delay after each. For example
                     // "SET77\r" at 5 ms pacing takes at least 30 ms.
@@ -678,19 +678,22 @@ namespace CytaRix.Devices
                 {
                     try
                     {
-                        string response = sbRecvBffr.ToString();
+                        string response = RecvBffrText();
                         Match eotMatch = eotRegex.Match(response);
 
                         if (eotMatch.Success)
                         {
                             // The buffer is not cleared on this path, so the error text stays
-                            // visible to the next reader.
+                            // visible to the next reader; the exchange itself is over.
                             if (response.Contains("CMD ERR"))
+                            {
+                                ActionPending = "";
                                 return new CommandResult(System.Net.HttpStatusCode.BadRequest) {
                                     Response = "CMD ERR"
                                 };
+                            }
 
-                            sbRecvBffr.Clear();
+                            lock (sbRecvBffr) sbRecvBffr.Clear();
                             ActionPending = "";
 
                             // The response is cut just after the first prompt. For example, a
@@ -889,7 +892,7 @@ namespace CytaRix.Devices
             // asserts after 20 tries. When no verification is needed it is sent only once.
             do
             {
-                sbRecvBffr.Clear();
+                lock (sbRecvBffr) sbRecvBffr.Clear();
                 SendDevice(dSetRunMode);
                 ResetIdleTimer(DefaultRecvTimeoutMs);
 
@@ -911,7 +914,7 @@ namespace CytaRix.Devices
                 // follows it, and bytes received at the old rate are discarded.
                 DevicePort.BaudRate = int.Parse(Y86000.BaudRate.UserValue);
                 DevicePort.DiscardInBuffer();
-                sbRecvBffr.Clear();
+                lock (sbRecvBffr) sbRecvBffr.Clear();
             }
             else
             {
@@ -927,9 +930,10 @@ namespace CytaRix.Devices
 
             await Helpers.FlightRecorder.AddMilestone($"Verifying at DeviceBaud={DevicePort.BaudRate}...");
 
-            // For example, UserValue 5 gives (int)6.5 * 1000 = 6000, while UserValue 1 gives
-            // (int)1.3 * 1000 = 1000.
-            int verifyTimeout = (int)(Y86000.OutputInterval.UserValue * 1.3) * 1000;
+            // The interval is already in ms: 1.3 intervals, but never less than the idle timeout,
+            // so two lines can arrive at short intervals. For example, UserValue 250 gives 6000
+            // and UserValue 9999 gives 12998.
+            int verifyTimeout = Math.Max((int)(Y86000.OutputInterval.UserValue * 1.3), DefaultRecvTimeoutMs);
             int verifyBaud = int.Parse(Y86000.BaudRate.UserValue);
 
             // Three passes, each first waiting OutputInterval.UserValue ms and then polling every
@@ -940,7 +944,7 @@ namespace CytaRix.Devices
                 await Task.Delay(Y86000.OutputInterval.UserValue);
                 ResetIdleTimer(DefaultRecvTimeoutMs);
 
-                await Helpers.FlightRecorder.AddMilestone($"StartRunMode() Verify Pass={verifyTries} BffrLen={sbRecvBffr.Length} Bffr=\"{sbRecvBffr.ToString()}\"");
+                await Helpers.FlightRecorder.AddMilestone($"StartRunMode() Verify Pass={verifyTries} BffrLen={sbRecvBffr.Length} Bffr=\"{RecvBffrText()}\"");
 
                 Stopwatch verifyElapsed = Stopwatch.StartNew();
 
@@ -948,7 +952,7 @@ namespace CytaRix.Devices
                 {
                     if (sbRecvBffr.Length >= RunModeMinLineLengthValidityCheck)
                     {
-                        if (validChecksumRegex.Match(sbRecvBffr.ToString()).Success)
+                        if (validChecksumRegex.Match(RecvBffrText()).Success)
                         {
                             PortMode = PortMode.Running;
 
@@ -975,7 +979,7 @@ namespace CytaRix.Devices
                 // Starts the next pass with an empty buffer at the same user rate.
                 DevicePort.BaudRate = verifyBaud;
                 DevicePort.DiscardInBuffer();
-                sbRecvBffr.Clear();
+                lock (sbRecvBffr) sbRecvBffr.Clear();
             }
 
             App.Assert(false, "EnterRunModeAsync() failed to verify run mode!");
@@ -1129,7 +1133,7 @@ namespace CytaRix.Devices
 
             do
             {
-                sbRecvBffr.Clear();
+                lock (sbRecvBffr) sbRecvBffr.Clear();
                 DevicePort.BaudRate = baudRates[baudIndx];
                 await Task.Delay(10);
 
@@ -1182,20 +1186,25 @@ namespace CytaRix.Devices
                     // default timeout.
                     ResetIdleTimer(DefaultRecvTimeoutMs);
 
-                    // catch device commands that are superset of | or < 128
-                    for (int i = 0; i < recvCnt; i++)
+                    // catch device commands that are superset of | or < 128. The buffer is
+                    // locked, as everywhere it is read or cleared, because the timer, the
+                    // firmware worker and the handlers use it at the same time.
+                    lock (sbRecvBffr)
                     {
-                        // Bytes below 127 are kept as characters, 0xAB and 0xCD become 'Y' and
-                        // '#', and anything else becomes '!'. For example AB CD 41 FF becomes
-                        // "Y#A!".
-                        if (lclBuffer[i] < 127)
-                            sbRecvBffr.Append((char)lclBuffer[i]);
-                        else if (lclBuffer[i] == 0xab)
-                            sbRecvBffr.Append(rmytPrefix[0]);
-                        else if (lclBuffer[i] == 0xcd)
-                            sbRecvBffr.Append(rmytPrefix[1]);
-                        else
-                            sbRecvBffr.Append('!');
+                        for (int i = 0; i < recvCnt; i++)
+                        {
+                            // Bytes below 127 are kept as characters, 0xAB and 0xCD become 'Y' and
+                            // '#', and anything else becomes '!'. For example AB CD 41 FF becomes
+                            // "Y#A!".
+                            if (lclBuffer[i] < 127)
+                                sbRecvBffr.Append((char)lclBuffer[i]);
+                            else if (lclBuffer[i] == 0xab)
+                                sbRecvBffr.Append(rmytPrefix[0]);
+                            else if (lclBuffer[i] == 0xcd)
+                                sbRecvBffr.Append(rmytPrefix[1]);
+                            else
+                                sbRecvBffr.Append('!');
+                        }
                     }
 
                     Array.Clear(lclBuffer);
@@ -1246,7 +1255,7 @@ namespace CytaRix.Devices
                     // instead.
                     if (sbRecvBffr.Length > RunModeMinLineLengthValidityCheck)
                     {
-                        if (lineCheck86000Regex.Match(sbRecvBffr.ToString()).Success)
+                        if (lineCheck86000Regex.Match(RecvBffrText()).Success)
                         {
                             await ExitRunAsync();
 
@@ -1288,7 +1297,7 @@ namespace CytaRix.Devices
                 if (autobaudElapsed == null)
                     autobaudElapsed = Stopwatch.StartNew();
 
-                Match checksumMatch = validChecksumRegex.Match(sbRecvBffr.ToString());
+                Match checksumMatch = validChecksumRegex.Match(RecvBffrText());
 
                 //
                 // we are done with autobaud and should bail out.
@@ -1326,7 +1335,7 @@ namespace CytaRix.Devices
                     {
                         DevicePort.BaudRate = baudRates[baudIndx];
                         DevicePort.DiscardInBuffer();
-                        sbRecvBffr.Clear();
+                        lock (sbRecvBffr) sbRecvBffr.Clear();
                     }
                     //
                     // found no device at all
@@ -1356,12 +1365,12 @@ namespace CytaRix.Devices
                     // only the marker text "RMYT" once the preamble is present.
                     if (PortMode == PortMode.Running || PortMode == PortMode.Polled)
                     {
-                        dataline = sbRecvBffr.ToString();
+                        dataline = RecvBffrText();
                     }
                     else if (FindRmytPreamble() >= 0)
                     {
                         dataline = "RMYT";
-                        sbRecvBffr.Remove(0, 2);
+                        lock (sbRecvBffr) sbRecvBffr.Remove(0, 2);
                     }
 
                     if (!string.IsNullOrEmpty(dataline))
@@ -1369,7 +1378,7 @@ namespace CytaRix.Devices
                         DeviceDataPublishEvent?.Invoke(dataline);
                         // The buffer and ActionPending are cleared only after a publish, so
                         // partial data builds up until a publish happens.
-                        sbRecvBffr.Clear();
+                        lock (sbRecvBffr) sbRecvBffr.Clear();
                         ActionPending = "";
                     }
                 }
@@ -1444,7 +1453,7 @@ namespace CytaRix.Devices
         {
             Stopwatch timeoutChk = Stopwatch.StartNew();
 
-            sbRecvBffr.Clear();
+            lock (sbRecvBffr) sbRecvBffr.Clear();
 
             if (AcquireBootloader == true)
             {
@@ -1520,18 +1529,21 @@ namespace CytaRix.Devices
         /// </summary>
         private static bool TestFor(StringBuilder response, string waitStr)
         {
-            if (response.Length >= waitStr.Length)
+            lock (response)
             {
-                try
+                if (response.Length >= waitStr.Length)
                 {
-                    if (response.ToString(response.Length - waitStr.Length, waitStr.Length) == waitStr)
+                    try
                     {
-                        response.Clear();
-                        return true;
+                        if (response.ToString(response.Length - waitStr.Length, waitStr.Length) == waitStr)
+                        {
+                            response.Clear();
+                            return true;
+                        }
                     }
-                }
-                catch (Exception ex)
-                {
+                    catch (Exception ex)
+                    {
+                    }
                 }
             }
 
@@ -1540,27 +1552,30 @@ namespace CytaRix.Devices
 
         /// <summary>
         /// Only the last character counts. For example "SET77\r&gt;" gives '&gt;', but "&gt;\r"
-        /// gives null. An exception, such as the buffer shrinking during the read, also gives null.
+        /// gives null. The buffer is locked while it is read and cleared; an exception gives null.
         /// </summary>
         private static char? TestForPrompt(StringBuilder response, string prompts, bool clearOnMatch = true)
         {
-            try
+            lock (response)
             {
-                if (response.Length > 0)
+                try
                 {
-                    char ch = response[^1];
-
-                    if (prompts.Contains(ch))
+                    if (response.Length > 0)
                     {
-                        if (clearOnMatch)
-                            response.Clear();
+                        char ch = response[^1];
 
-                        return ch;
+                        if (prompts.Contains(ch))
+                        {
+                            if (clearOnMatch)
+                                response.Clear();
+
+                            return ch;
+                        }
                     }
                 }
-            }
-            catch (Exception ex)
-            {
+                catch (Exception ex)
+                {
+                }
             }
 
             return null;
@@ -1572,10 +1587,20 @@ namespace CytaRix.Devices
         /// </summary>
         private int FindRmytPreamble()
         {
-            string tmp = sbRecvBffr.ToString();
+            string tmp = RecvBffrText();
             int rmytIndx = tmp.IndexOf(rmytPrefix);
 
             return rmytIndx;
+        }
+
+        /// <summary>
+        /// The text of sbRecvBffr, copied under its lock so that no append or clear runs during
+        /// the copy.
+        /// </summary>
+        private string RecvBffrText()
+        {
+            lock (sbRecvBffr)
+                return sbRecvBffr.ToString();
         }
     }
 }

@@ -88,9 +88,10 @@ namespace CytaRix.Devices
             Length = setDigits;
             MinValue = min;
             MaxValue = max;
-            // The initial device text is unpadded and bypasses the setters, so no events fire and
-            // UserValue stays zero until it is first assigned.
-            _DeviceValue = (defaultVal ?? min).ToString();
+            // The start value goes through the DeviceValue setter, so the user value, the padded
+            // device text and DeviceCommand agree; SettingValueChange does not fire.
+            DeviceValue = (defaultVal ?? min).ToString();
+            DeviceInSync = false;
             DeviceBound = !string.IsNullOrEmpty(setCmd);
         }
     }

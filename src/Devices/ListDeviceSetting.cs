@@ -129,11 +129,12 @@ namespace CytaRix.Devices
         {
             OptionListItem? newOption = null;
 
-            // Toggle off existing option
-            OptionListItem? lastOption = Options.SingleOrDefault(w => w.OptionLabel == _UserValue);
+            // Toggle off existing option; found by its flag, since the setter has already stored
+            // the new label in _UserValue.
+            OptionListItem? lastOption = Options.SingleOrDefault(w => w.Selected);
             if (lastOption != null)
             {
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(UserValue));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("UserValue"));
                 lastOption.Selected = false;
             }
 
@@ -184,8 +185,9 @@ namespace CytaRix.Devices
             {
                 Item.Enabled = isEnabled;
                 // The collection is replaced, not edited, and holds only enabled labels in the
-                // order they were added.
+                // order they were added; PropertyChanged tells bound views to take the new one.
                 OptionsList = new ObservableCollection<string>(Options.Where(w => w.Enabled).Select(s => s.OptionLabel).ToList());
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("OptionsList"));
             }
         }
 

@@ -63,9 +63,9 @@ namespace CytaRix.Devices
                 if (regex.IsMatch(value.ToString()))
                 {
                     _DeviceValue = value.ToString();
-                    // DeviceCommand uses only the first Length characters, while DeviceValue and
+                    // DeviceCommand uses at most the first Length characters, while DeviceValue and
                     // UserValue keep the whole reply: with Length 3, "ABCD" gives SetCmd + "ABC".
-                    string MatchVal = value.Substring(0, Length);
+                    string MatchVal = value.Substring(0, Math.Min(Length, value.Length));
                     DeviceCommand = SetCmd + MatchVal;
                     DeviceInSync = true;
                     if (_DeviceValue != _UserValue)

@@ -125,7 +125,7 @@ namespace CytaRix.Devices
             DampingFactor = new IntDeviceSetting("DampingFactor", OnSettingChange, "SET09", 2, 0, 32);
             ModelDict.Add("DampingFactor", DampingFactor);
 
-            WindSpeedUnits = new ListDeviceSetting("WindSpeedUnits", OnSettingChange, "SET04", 2);
+            WindSpeedUnits = new ListDeviceSetting("WindSpeedUnits", OnSettingChange, "SET04", 1);
             WindSpeedUnits.Add("MPH", "1");
             WindSpeedUnits.Add("Knots", "2");
             WindSpeedUnits.Add("KMPH", "3");

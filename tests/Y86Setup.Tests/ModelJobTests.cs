@@ -71,6 +71,12 @@ namespace Y86Setup.Tests
             Assert.Equal("Disabled", model.AnalogOutput.UserValue);
             Assert.Equal("RS232,RS485-HD", model.OutputMode.UserValue);
             Assert.Equal(new[] { "SET0120" }, ChangedCommands(model));
+
+            // The duplex choice, once left, no longer counts against a new analog output.
+            model.RS485Output.UserValue = "Disabled";
+            model.AnalogOutput.UserValue = "0-5000 mV";
+            Assert.Equal("Disabled", model.RS485Output.UserValue);
+            Assert.Equal("Voltage,RS232", model.OutputMode.UserValue);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using CytaRix.Devices;
 using Xunit;
@@ -50,6 +51,31 @@ namespace Y86Setup.Tests
             offset.DeviceValue = "04000";
             Assert.Equal("03600", offset.DeviceValue);
             Assert.Equal(360m, offset.UserValue);
+
+            // A culture with a decimal comma gives the same device text.
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+            comma.NumberFormat.NumberGroupSeparator = ".";
+            CultureInfo.CurrentCulture = comma;
+            try
+            {
+                offset.UserValue = 12.5m;
+                Assert.Equal("SET0800125", offset.DeviceCommand);
+                offset.DeviceValue = "00250";
+                Assert.Equal(25m, offset.UserValue);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            // Before any device read, the start values stand in both forms.
+            var fresh = new Y86000Model();
+            Assert.Equal(-360m, fresh.WindDirectionOffset.UserValue);
+            Assert.Equal("SET08-3600", fresh.WindDirectionOffset.DeviceCommand);
+            Assert.Equal(1, fresh.OutputInterval.UserValue);
+            Assert.Equal("SET100001", fresh.OutputInterval.DeviceCommand);
         }
 
         [Fact]

@@ -231,6 +231,11 @@ namespace CytaRix.Apps.Y86Setup
         {
             //get lock on serial data publishing before running
             AnalogTestStopVisibility = Visibility.Hidden;
+            // A finished session left these on; the new capture starts with them off.
+            ButtonsEnabled = false;
+            CanRunAnalogTestLow = false;
+            CanRunAnalogTestMid = false;
+            CanRunAnalogTestHigh = false;
             AppVM.MainWindowRunViewport = "";
             AppVM.MainWindowRunSubscribed = false;
             AppVM.DvcMgr.PublishRecvdData = false;

@@ -88,16 +88,18 @@ namespace CytaRix.Apps.Y86Setup
                                 // text.
                                 var newCfgLine = cfgLines.Where(w => w.StartsWith(existingSetting.Value.SetCmd))
                                     .SingleOrDefault();
-                                // curProto is the second space-separated token on the SET12 line;
-                                // it is only used when clamping SET10.
+                                // curProto is the second space-separated token on the SET12 line,
+                                // or the current sample count when the file has no such line; it
+                                // is only used when clamping SET10.
                                 var curProto = int.Parse(cfgLines
                                     .Where(w => w.StartsWith("SET12"))
                                     .SingleOrDefault()
-                                    .Split(' ')[1]);
+                                    ?.Split(' ')[1] ?? sm.Y86000.SampleCount.DeviceValue);
                                 // The file line with its spaces removed is compared to
                                 // DeviceCommand, so "SET10 0050" is compared as "SET100050";
-                                // settings that already match are left alone.
-                                if (existingSetting.Value.DeviceCommand != newCfgLine.Replace(" ", ""))
+                                // settings that already match, or that the file has no line
+                                // for, are left alone.
+                                if (newCfgLine != null && existingSetting.Value.DeviceCommand != newCfgLine.Replace(" ", ""))
                                 {
                                     if (existingSetting.Value.SetCmd == "SET10")
                                     {

@@ -146,13 +146,13 @@ namespace Y86Setup.Tests
             string path = Path.Combine(Path.GetTempPath(), $"86setup-{Path.GetRandomFileName()}.cfg");
             try
             {
-                Assert.True(await ConfigRespository.SaveConfigAsync(model, path));
+                Assert.True(await ConfigRepository.SaveConfigAsync(model, path));
                 string saved = await File.ReadAllTextAsync(path);
                 Assert.Contains("SET08 -0125\r", saved);
                 Assert.DoesNotContain("RS232Output", saved);
 
                 var loaded = new Y86000Model();
-                Assert.True(loaded.ParseDeviceReport(await ConfigRespository.LoadConfigAsync(path)));
+                Assert.True(loaded.ParseDeviceReport(await ConfigRepository.LoadConfigAsync(path)));
 
                 foreach (var setting in model.ModelDict.Values.Where(s => s.DeviceBound))
                     Assert.Equal(setting.DeviceCommand, loaded.ModelDict[setting.Name].DeviceCommand);

@@ -1,6 +1,6 @@
 /*
  * Handles the main window's menu: it opens the firmware update, diagnostics, help and about
- * windows, and loads or saves device config files through ConfigRespository. Loading first checks
+ * windows, and loads or saves device config files through ConfigRepository. Loading first checks
  * that the file parses with a fresh Y86000Model. It then copies each differing device-bound
  * setting into the shared SetupVM model, marks it out of sync and raises the pending-change
  * indicators. Both file dialogs start in AppSettings.SavedConfigsFolder and write that setting
@@ -65,7 +65,7 @@ namespace CytaRix.Apps.Y86Setup
                     await ((App)Application.Current).WriteAppSettingsAsync();
                 }
                 
-                string configFileContent = await ConfigRespository.LoadConfigAsync(openFileDialog.FileName);
+                string configFileContent = await ConfigRepository.LoadConfigAsync(openFileDialog.FileName);
 
                 if (configFileContent.Length > 0)
                 {
@@ -160,7 +160,7 @@ namespace CytaRix.Apps.Y86Setup
                         System.IO.Path.GetDirectoryName(saveFileDialog.FileName);
                     await ((App)Application.Current).WriteAppSettingsAsync();
                 }
-                await ConfigRespository.SaveConfigAsync(((App)Application.Current).SetupVM.Y86000, saveFileDialog.FileName);
+                await ConfigRepository.SaveConfigAsync(((App)Application.Current).SetupVM.Y86000, saveFileDialog.FileName);
             }
             
         }

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace CytaRix.Apps.Y86Setup.Helpers
 {
-    internal static class ConfigRespository
+    internal static class ConfigRepository
     {
         public static async Task<bool> SaveConfigAsync(Y86000Model deviceModel, string configFilepath)
         {

@@ -35,7 +35,7 @@ namespace CytaRix.Apps.Y86Setup
 
         public SetupViewModel SetupVM { get; set; }
         public DiagnosticsViewModel DiagnosticsVM { get; set; }
-        public FirmwareViewModel FirmwareWM { get; set; }
+        public FirmwareViewModel FirmwareVM { get; set; }
 
         public App()
         {
@@ -72,7 +72,7 @@ namespace CytaRix.Apps.Y86Setup
             // SetupVM is created first because DiagnosticsVM is constructed from it.
             SetupVM = new SetupViewModel();
             DiagnosticsVM = new DiagnosticsViewModel(SetupVM);
-            FirmwareWM = new FirmwareViewModel();
+            FirmwareVM = new FirmwareViewModel();
         }
 
         protected override void OnStartup(StartupEventArgs e)

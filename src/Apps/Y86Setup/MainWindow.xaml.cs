@@ -35,7 +35,7 @@ namespace CytaRix.Apps.Y86Setup
 
         private void Firmware_Click(object sender, RoutedEventArgs e)
         {
-            ((App)Application.Current).FirmwareWM.OpenFirmwareUpdate(((App)Application.Current).SetupVM);
+            ((App)Application.Current).FirmwareVM.OpenFirmwareUpdate(((App)Application.Current).SetupVM);
         }
 
         private async void Diagnostics_Click(object sender, RoutedEventArgs e)

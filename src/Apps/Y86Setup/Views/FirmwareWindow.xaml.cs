@@ -1,5 +1,5 @@
 /*
- * Shows the firmware update's status and progress from the shared FirmwareWM.
+ * Shows the firmware update's status and progress from the shared FirmwareVM.
  */
 using System.Windows;
 
@@ -9,7 +9,7 @@ namespace CytaRix.Apps.Y86Setup.Views
     {
         public FirmwareWindow()
         {
-            DataContext = ((App)Application.Current).FirmwareWM;
+            DataContext = ((App)Application.Current).FirmwareVM;
             InitializeComponent();
         }
     }

@@ -128,7 +128,7 @@ namespace CytaRix.Devices
         /// </summary>
         public const string dSetUserProfile = "CAL9900000\r";
         /// <summary>
-        /// These single letters are sent bare, with no end-of-line, by ChangeRunFormatAsync.
+        /// These single letters are sent bare, with no end-of-line, by ChangeRunFormat.
         /// </summary>
         public const string dSetDiagnosticRun = "D";
         public const string dSetUserRun = "E";
@@ -989,11 +989,10 @@ namespace CytaRix.Devices
         /// <summary>
         /// Puts the device in user or factory output  mode.
         /// </summary>
-        /// <param name="runFormat">Must be RunFormat.User or RunFormat.Factory</param>
-        public void ChangeRunFormatAsync(RunFormat runFormat)
+        /// <param name="runFormat">Must be RunFormat.User or RunFormat.Diagnostics</param>
+        public void ChangeRunFormat(RunFormat runFormat)
         {
-            // Runs synchronously despite its name. It sends the single letter with no end-of-line
-            // and waits for no reply.
+            // Sends the single letter with no end-of-line and waits for no reply.
             SendDevice(runFormat == RunFormat.User ? dSetUserRun : dSetDiagnosticRun);
         }
 

@@ -334,7 +334,7 @@ namespace CytaRix.Apps.Y86Setup
                             DiagRunView += userRunCapture;
                             // Switches the device to the Diagnostics run format for phase 1, which
                             // expects 13-field lines.
-                            AppVM.DvcMgr.ChangeRunFormatAsync(RunFormat.Diagnostics);
+                            AppVM.DvcMgr.ChangeRunFormat(RunFormat.Diagnostics);
                             captureState++;
                             signalLinesCaptured = 0;
 
@@ -370,7 +370,7 @@ namespace CytaRix.Apps.Y86Setup
                         // running twice and stops further lines being processed.
                         captureState = 3;
                         diagListening = false;
-                        AppVM.DvcMgr.ChangeRunFormatAsync(RunFormat.User);
+                        AppVM.DvcMgr.ChangeRunFormat(RunFormat.User);
                         await AppVM.DvcMgr.StopDiagnosticsCaptureAsync();
                         ButtonsEnabled = true;
                         CanRunAnalogTestLow = analogTestAvailable;

@@ -825,11 +825,11 @@ namespace CytaRix.Devices
         public bool PollDevice(char pollChar)
         {
             // Builds the three-byte poll 'M', pollChar, '!'; for example 'A' sends "MA!".
-            byte[] polledChar = { (byte)'M', (byte)pollChar, (byte)'!' };
+            byte[] pollCommand = { (byte)'M', (byte)pollChar, (byte)'!' };
 
             try
             {
-                DevicePort.Write(polledChar, 0, 3);
+                DevicePort.Write(pollCommand, 0, 3);
 
                 // Gives the reply one second. In Polled mode the idle timeout treats an unanswered
                 // UserPoll as a lost device.

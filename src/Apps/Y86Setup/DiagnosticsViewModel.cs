@@ -61,7 +61,7 @@ namespace CytaRix.Apps.Y86Setup
         private bool _CanRunAnalogTestMid = false;
         private bool _CanRunAnalogTestHigh = false;
 
-        private string _SignalStrengthHistory;
+        private string _DiagRunView;
         #endregion
 
         #region Properties
@@ -93,10 +93,10 @@ namespace CytaRix.Apps.Y86Setup
 
         public string DiagRunView
         {
-            get => _SignalStrengthHistory;
+            get => _DiagRunView;
             set
             {
-                _SignalStrengthHistory = value;
+                _DiagRunView = value;
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("DiagRunView"));
             }
         }
@@ -139,18 +139,18 @@ namespace CytaRix.Apps.Y86Setup
             }
         }
 
-        private bool _IsDiagIdle;
+        private bool _ButtonsEnabled;
         /// <summary>
-        /// Backed by _IsDiagIdle; raises no PropertyChanged and only re-queries the report and
+        /// Raises no PropertyChanged and only re-queries the report and
         /// close commands, whose CanExecute reads it. It must not be set before the constructor
         /// creates those commands.
         /// </summary>
         public bool ButtonsEnabled
         {
-            get => _IsDiagIdle;
+            get => _ButtonsEnabled;
             set
             {
-                _IsDiagIdle = value;
+                _ButtonsEnabled = value;
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     CloseWindowCommand.NotifyCanExecuteChanged();
@@ -311,11 +311,11 @@ namespace CytaRix.Apps.Y86Setup
                 if (lineBffr.Contains("\r")) //means we have a full line
                 {
                     // Worked case: with lineBffr "1 2 3 4\r5 6", the first part is 7 characters,
-                    // processLine is 8, lineToProcess is "1 2 3 4\r" and lineBffr keeps "5 6".
-                    var processLine = lineBffr.Split('\r')[0].Length + 1;   //include \r to avoid extra blank line ine display;
-                    var lineToProcess = lineBffr.Substring(0, processLine);
+                    // lineLength is 8, lineToProcess is "1 2 3 4\r" and lineBffr keeps "5 6".
+                    var lineLength = lineBffr.Split('\r')[0].Length + 1;   //include \r to avoid extra blank line ine display;
+                    var lineToProcess = lineBffr.Substring(0, lineLength);
 
-                    lineBffr = lineBffr.Substring(processLine, lineBffr.Length - processLine);
+                    lineBffr = lineBffr.Substring(lineLength, lineBffr.Length - lineLength);
 
                     // The field count identifies the line kind: 4 fields in phase 0, 13 in phase
                     // 1; lines of any other length are skipped. The trailing '\r' stays on the

@@ -88,10 +88,10 @@ namespace CytaRix.Apps.Y86Setup
                                 // text.
                                 var newCfgLine = cfgLines.Where(w => w.StartsWith(existingSetting.Value.SetCmd))
                                     .SingleOrDefault();
-                                // curProto is the second space-separated token on the SET12 line,
-                                // or the current sample count when the file has no such line; it
-                                // is only used when clamping SET10.
-                                var curProto = int.Parse(cfgLines
+                                // sampleCount is the second space-separated token on the SET12
+                                // line, or the current sample count when the file has no such
+                                // line; it is only used when clamping SET10.
+                                var sampleCount = int.Parse(cfgLines
                                     .Where(w => w.StartsWith("SET12"))
                                     .SingleOrDefault()
                                     ?.Split(' ')[1] ?? sm.Y86000.SampleCount.DeviceValue);
@@ -104,13 +104,13 @@ namespace CytaRix.Apps.Y86Setup
                                     if (existingSetting.Value.SetCmd == "SET10")
                                     {
                                         // make sure it's valid
-                                        int mim = Devices.Y86000Model.GetMinimumOutputInterval(curProto);
+                                        int minInterval = Devices.Y86000Model.GetMinimumOutputInterval(sampleCount);
                                         int req = int.Parse(newCfgLine.Split(' ')[1]);
                                         // The requested value is raised to at least the minimum
                                         // output interval and padded to four digits: with a
                                         // minimum of 50 and a request of 20 the stored value is
                                         // "0050".
-                                        existingSetting.Value.DeviceValue = $"{Math.Max(mim, req):0000}";
+                                        existingSetting.Value.DeviceValue = $"{Math.Max(minInterval, req):0000}";
                                     }
                                     else
                                     {

@@ -163,7 +163,7 @@ namespace CytaRix.Devices
         /// <summary>
         /// ESC character as a string.
         /// </summary>
-        public readonly string dEscapeStr = '\x1b'.ToString();
+        public readonly string dEscapeStr = dEscapeChar.ToString();
         /// <summary>
         /// The application's shared model. FetchDeviceModelAsync copies values into it rather than
         /// replacing it, so existing bindings keep working.

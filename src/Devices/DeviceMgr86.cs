@@ -1586,10 +1586,7 @@ namespace CytaRix.Devices
         /// </summary>
         private int FindRmytPreamble()
         {
-            string tmp = RecvBffrText();
-            int rmytIndx = tmp.IndexOf(rmytPrefix);
-
-            return rmytIndx;
+            return RecvBffrText().IndexOf(rmytPrefix);
         }
 
         /// <summary>

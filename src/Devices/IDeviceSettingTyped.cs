@@ -1,5 +1,5 @@
 /*
- * Gives IDeviceSetting a strongly typed UserValue that hides the base member's type.
+ * Gives IDeviceSetting a strongly typed UserValue.
  */
 namespace CytaRix.Devices
 {
@@ -8,6 +8,6 @@ namespace CytaRix.Devices
         /// <summary>
         /// View of the setting to present to the user-facing HMI
         /// </summary>
-        public new T UserValue { get; set; }
+        public T UserValue { get; set; }
     }
 }

@@ -60,9 +60,9 @@ namespace CytaRix.Devices
             {
                 // A reply that does not match is ignored, leaving DeviceInSync and both values as
                 // they were.
-                if (regex.IsMatch(value.ToString()))
+                if (regex.IsMatch(value))
                 {
-                    _DeviceValue = value.ToString();
+                    _DeviceValue = value;
                     // DeviceCommand uses at most the first Length characters, while DeviceValue and
                     // UserValue keep the whole reply: with Length 3, "ABCD" gives SetCmd + "ABC".
                     string MatchVal = value.Substring(0, Math.Min(Length, value.Length));

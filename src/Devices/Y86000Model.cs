@@ -411,8 +411,7 @@ namespace CytaRix.Devices
         internal static int GetMinimumOutputInterval(int sampleCount)
         {
             // per rennonix engineering requirements.
-            var smallestOutInterval = sampleCount * 48 / 10 + 30;
-            return smallestOutInterval;
+            return sampleCount * 48 / 10 + 30;
         }
     }
 }

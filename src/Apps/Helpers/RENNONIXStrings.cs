@@ -14,12 +14,10 @@ namespace CytaRix.Apps.Helpers
             if (value.Length > template.Length)
                 return String.Empty;
 
-            string tmplt = template;
             int indx = value.Length;
-            string leftPart = tmplt.Substring(0, tmplt.Length - indx);
-            string rightPart = value;
+            string leftPart = template.Substring(0, template.Length - indx);
 
-            return leftPart + rightPart;
+            return leftPart + value;
         }
 
     }

@@ -45,7 +45,6 @@ namespace CytaRix.Apps.Y86Setup
         //      (will return IEnumerable<string>)
         public static IEnumerable<string> GetDescriptions(this System.Enum enumType)
         {
-            Type type = enumType.GetType();
             return Enum.GetNames(enumType.GetType());
         }
         // must call: 
@@ -53,16 +52,14 @@ namespace CytaRix.Apps.Y86Setup
         public static IEnumerable<string> EnumDescriptions(this Type t)
         {
             // A null type throws NullReferenceException and a non-enum type InvalidCastException,
-            // both before any values are read.
+            // both before any names are read.
             if (t == null)
                 throw new NullReferenceException();
 
             if (!t.IsEnum)
                 throw new InvalidCastException("Object is not an Enumeration");
 
-            string[] names = Enum.GetNames(t);
-            var values = Enum.GetValues(t);
-            return names;
+            return Enum.GetNames(t);
         }
 
     }

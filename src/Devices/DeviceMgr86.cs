@@ -225,8 +225,6 @@ namespace CytaRix.Devices
         /// asterisk, two hex digits and a carriage return.
         /// </summary>
         private readonly Regex validChecksumRegex = new Regex(@"\*[a-fA-F0-9]{2}\r");
-        private readonly Regex lineCheck86000Regex = new Regex(@"\*[0-9a-fA-F]{2}\r");
-        private const string checksumSuffixExpression = @"\*[a-fA-F0-9]{2}\r";
         /// <summary>
         /// RxPumpAsync turns bytes 0xAB and 0xCD into 'Y' and '#'. A frame starting AB CD therefore
         /// appears as "Y#", which FindRmytPreamble looks for.
@@ -1254,7 +1252,7 @@ namespace CytaRix.Devices
                     // instead.
                     if (sbRecvBffr.Length > RunModeMinLineLengthValidityCheck)
                     {
-                        if (lineCheck86000Regex.Match(RecvBffrText()).Success)
+                        if (validChecksumRegex.Match(RecvBffrText()).Success)
                         {
                             await ExitRunAsync();
 
